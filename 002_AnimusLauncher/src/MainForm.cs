@@ -271,7 +271,7 @@ static class Program
                         if (line.StartsWith("[")) break;
 
                         // The limit of 2 keeps any further '=' inside the value.
-                        var parts = line.Split('=', 2);
+                        var parts = line.Split(new[] { '=' }, 2);
                         if (parts.Length != 2) continue;
                         string key = parts[0].Trim();
                         string val = parts[1].Trim();
@@ -325,16 +325,6 @@ static class Program
     }
 }
 
-internal static class ApplicationConfiguration
-{
-    public static void Initialize()
-    {
-        Application.EnableVisualStyles();
-        Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
-    }
-}
-
 public enum GameType
 {
     Unknown,
@@ -352,4 +342,67 @@ internal static class NativeMethods
 
     [DllImport("user32.dll")]
     public static extern IntPtr SendMessage(IntPtr hWnd, uint Msg, IntPtr wParam, IntPtr lParam);
+}
+
+public class MainForm : Form
+{
+    private readonly bool skipInitWindow;
+    private readonly string gameDir = AppDomain.CurrentDomain.BaseDirectory;
+    private readonly GameType game;
+    private Button btnPlay = null!;
+
+    public MainForm(bool skipInitWindow)
+    {
+        this.skipInitWindow = skipInitWindow;
+        game = File.Exists(Path.Combine(gameDir, "ACRMP.exe")) ? GameType.ACR
+            : File.Exists(Path.Combine(gameDir, "ACBMP.exe")) ? GameType.ACB
+            : GameType.Unknown;
+        string vpnState = AnimusVPN.BypassVpn ? "bypassed (BypassVPN=true)" : AnimusVPN.IsConnected() ? "connected" : "not connected";
+
+        Text = "Animus Launcher";
+        Width = 420;
+        Height = 180;
+        StartPosition = FormStartPosition.CenterScreen;
+        FormBorderStyle = FormBorderStyle.FixedDialog;
+        MaximizeBox = false;
+        BackColor = Color.FromArgb(50, 50, 50);
+        ForeColor = Color.White;
+
+        Controls.Add(new Label() { Left = 12, Top = 12, Width = 380, Height = 20, Text = "Game: " + game });
+        Controls.Add(new Label() { Left = 12, Top = 36, Width = 380, Height = 20, Text = "AnimusVPN: " + vpnState });
+        btnPlay = new Button() { Left = 12, Top = 70, Width = 120, Height = 32, Text = "Play", Enabled = game != GameType.Unknown, FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(80, 80, 80) };
+        btnPlay.FlatAppearance.BorderColor = Color.FromArgb(100, 200, 255);
+        btnPlay.Click += (s, e) => Play();
+        Controls.Add(btnPlay);
+    }
+
+    protected override void OnHandleCreated(EventArgs e)
+    {
+        base.OnHandleCreated(e);
+        if (PlatformHelper.IsWindows)
+        {
+            // DWMWA_USE_IMMERSIVE_DARK_MODE: a dark title bar.
+            int dark = 1;
+            NativeMethods.DwmSetWindowAttribute(Handle, 20, ref dark, sizeof(int));
+        }
+    }
+
+    private void Play()
+    {
+        if (!AnimusVPN.BypassVpn && !AnimusVPN.IsConnected())
+        {
+            MessageBox.Show("AnimusVPN is not connected. Connect it before playing, or set BypassVPN=true under [Settings] in AnimusLauncher.ini.", "VPN Not Connected", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return;
+        }
+
+        string gameExe = Path.Combine(gameDir, game == GameType.ACR ? "ACRMP.exe" : "ACBMP.exe");
+        try
+        {
+            Process.Start(new ProcessStartInfo(gameExe) { UseShellExecute = true, WorkingDirectory = gameDir });
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show("Failed to start the game: " + ex.Message, "Game Start Failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
+    }
 }

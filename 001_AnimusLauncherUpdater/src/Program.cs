@@ -71,9 +71,10 @@ namespace AnimusLauncher.Updater
         {
             lblStatus.Text = "Checking for launcher updates...";
 
-            // Manifest and file locations on the update server
-            string manifestUrl = "https://downloads.fabrikam.example/download/animus-launcher/manifest.json";
-            string filesBase = "https://downloads.fabrikam.example/download/animus-launcher/files/";
+            // Manifest and file locations on the update server (ANIMUS_DOWNLOADS: its base URL)
+            string downloads = Environment.GetEnvironmentVariable("ANIMUS_DOWNLOADS") ?? "https://downloads.fabrikam.example/download/";
+            string manifestUrl = downloads + "animus-launcher/manifest.json";
+            string filesBase = downloads + "animus-launcher/files/";
 
             try
             {

@@ -374,6 +374,13 @@ public class MainForm : Form
         btnPlay.FlatAppearance.BorderColor = Color.FromArgb(100, 200, 255);
         btnPlay.Click += (s, e) => Play();
         Controls.Add(btnPlay);
+
+        Shown += (s, e) =>
+        {
+            if (skipInitWindow || game == GameType.Unknown) return;
+            using var init = new InitWindow(game);
+            init.ShowDialog(this);
+        };
     }
 
     protected override void OnHandleCreated(EventArgs e)

@@ -67,16 +67,30 @@ public abstract class Host : IDisposable
     /// <summary>The id of the first window whose title matches, or null after the bound.</summary>
     protected static string? Window(string titleRegex, int seconds = 60)
     {
-        var id = Run("timeout", $"{seconds} xdotool search --sync --name \"{titleRegex}\"").Split('\n')[0].Trim();
+        // A search fails when a window goes away while it runs, so it is asked again.
+        string id = "";
+        Until(() => (id = Run("xdotool", $"search --name \"{titleRegex}\"").Split('\n')[0].Trim()).Length > 0, seconds);
         return id.Length > 0 ? id : null;
     }
 
-    /// <summary>Waits for the window and presses the keys in it, such as "Return" or "Tab Return".</summary>
+    /// <summary>Waits for the window and presses the keys in it, such as "Return" or "Tab Return".
+    /// A key that comes before the window takes input is lost, so they are pressed until it goes.</summary>
     protected static void Answer(string titleRegex, string keys = "Return")
     {
-        var id = Window(titleRegex);
-        Assert.True(id != null, "no window " + titleRegex);
+        Assert.True(Window(titleRegex) != null, "no window " + titleRegex);
+        Assert.True(Until(() => !(Window(titleRegex, 0) is string id) || Press(id, keys)), "window stays: " + titleRegex);
+    }
+
+    /// <summary>Presses Return, on Play, in the main window until the condition holds.</summary>
+    protected static bool PlayUntil(Func<bool> condition) => Window("^Animus Launcher$") is string id && Until(() => Press(id, "Return") || condition());
+
+    protected string GameStarted => Path.Combine(Dir, "ACRMP.started");
+
+    private static bool Press(string id, string keys)
+    {
         Run("xdotool", $"key --window {id} {keys}");
+        Thread.Sleep(1000);
+        return false;
     }
 
     protected static string Run(string file, string args)

@@ -31,17 +31,14 @@ public class InitWindowTests : Host
         Assert.True(Until(() => File.Exists(Path.Combine(Dir, "sub", "Missing.forge"))), "missing file not fetched");
         Assert.Equal("new data", File.ReadAllText(Path.Combine(Dir, "DataPC.forge")));
         Assert.Equal("missing data", File.ReadAllText(Path.Combine(Dir, "sub", "Missing.forge")));
-        Assert.True(Until(() => Window("^Animus Launcher - Checking Game Files$", 1) == null), "init window stays");
-        Answer("^Animus Launcher$");
-        Assert.True(Until(() => File.Exists(Path.Combine(Dir, "ACRMP.started"))), "game not started");
+        Assert.True(PlayUntil(() => File.Exists(GameStarted)), "game not started");
     }
 
     [Fact]
     public void SkipInitWindowFetchesNothing()
     {
         StartLauncher(true);
-        Answer("^Animus Launcher$");
-        Assert.True(Until(() => File.Exists(Path.Combine(Dir, "ACRMP.started"))), "game not started");
+        Assert.True(PlayUntil(() => File.Exists(GameStarted)), "game not started");
         Assert.DoesNotContain("GET", ServerLog);
         Assert.Equal("old data", File.ReadAllText(Path.Combine(Dir, "DataPC.forge")));
     }

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -21,8 +22,7 @@ public class LauncherTests : Host
         AddGame();
         Put(Path.Combine(Dir, "AnimusLauncher.ini"), "[Settings]\nSkipInitWindow=true\nBypassVPN=true\n");
         Start("AnimusLauncher.exe", "--launchedByUpdater");
-        Answer("^Animus Launcher$");
-        Assert.True(Until(() => File.Exists(Path.Combine(Dir, "ACRMP.started"))), "game not started");
+        Assert.True(PlayUntil(() => File.Exists(GameStarted)), "game not started");
     }
 
     [Fact]
@@ -32,9 +32,27 @@ public class LauncherTests : Host
         Put(Path.Combine(Dir, "AnimusLauncher.ini"), "[Settings]\nSkipInitWindow=true\nBypassVPN=false\n");
         Start("AnimusLauncher.exe", "--launchedByUpdater");
         Assert.NotNull(Window("^AnimusVPN: not connected$"));
-        Answer("^Animus Launcher$");
-        Assert.NotNull(Window("^VPN Not Connected$"));
-        Assert.False(File.Exists(Path.Combine(Dir, "ACRMP.started")));
+        Assert.True(PlayUntil(() => Window("^VPN Not Connected$", 0) != null), "no VPN message");
+        Assert.False(File.Exists(GameStarted));
+    }
+
+    [Fact]
+    public void PlayStartsTheGameWhenAnAnimusVpnInterfaceIsUp()
+    {
+        AddGame();
+        Put(Path.Combine(Dir, "AnimusLauncher.ini"), "[Settings]\nSkipInitWindow=true\nBypassVPN=false\n");
+        string ns = Path.GetFileName(Dir);
+        Run("ip", $"netns add {ns}");
+        try
+        {
+            Process.Start(new ProcessStartInfo("ip", $"netns exec {ns} sh -c \"ip link add AnimusVPN type veth peer name p0 && ip link set AnimusVPN up && ip link set p0 up && ip link set lo up && exec mono {Dir}/AnimusLauncher.exe --launchedByUpdater\"") { UseShellExecute = false });
+            Assert.NotNull(Window("^AnimusVPN: connected$"));
+            Assert.True(PlayUntil(() => File.Exists(GameStarted)), "game not started");
+        }
+        finally
+        {
+            Run("ip", $"netns del {ns}");
+        }
     }
 
     [Fact]

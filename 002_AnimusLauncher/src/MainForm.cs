@@ -346,14 +346,11 @@ internal static class NativeMethods
 
 public class MainForm : Form
 {
-    private readonly bool skipInitWindow;
     private readonly string gameDir = AppDomain.CurrentDomain.BaseDirectory;
     private readonly GameType game;
-    private Button btnPlay = null!;
 
     public MainForm(bool skipInitWindow)
     {
-        this.skipInitWindow = skipInitWindow;
         game = File.Exists(Path.Combine(gameDir, "ACRMP.exe")) ? GameType.ACR
             : File.Exists(Path.Combine(gameDir, "ACBMP.exe")) ? GameType.ACB
             : GameType.Unknown;
@@ -370,7 +367,7 @@ public class MainForm : Form
 
         Controls.Add(new Label() { Left = 12, Top = 12, Width = 380, Height = 20, Text = "Game: " + game });
         Controls.Add(new Label() { Left = 12, Top = 36, Width = 380, Height = 20, Text = "AnimusVPN: " + vpnState });
-        btnPlay = new Button() { Left = 12, Top = 70, Width = 120, Height = 32, Text = "Play", Enabled = game != GameType.Unknown, FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(80, 80, 80) };
+        var btnPlay = new Button() { Left = 12, Top = 70, Width = 120, Height = 32, Text = "Play", Enabled = game != GameType.Unknown, FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(80, 80, 80) };
         btnPlay.FlatAppearance.BorderColor = Color.FromArgb(100, 200, 255);
         btnPlay.Click += (s, e) => Play();
         Controls.Add(btnPlay);

@@ -37,6 +37,15 @@ public class LauncherTests : Host
     }
 
     [Fact]
+    public void AGameThatCannotStartShowsAMessage()
+    {
+        Put(Path.Combine(Dir, "ACRMP.exe"), "no run bit");
+        Put(Path.Combine(Dir, "AnimusLauncher.ini"), "[Settings]\nSkipInitWindow=true\nBypassVPN=true\n");
+        Start("AnimusLauncher.exe", "--launchedByUpdater");
+        Assert.True(PlayUntil(() => Window("^Game Start Failed$", 0) != null), "no message");
+    }
+
+    [Fact]
     public void PlayStartsTheGameWhenAnAnimusVpnInterfaceIsUp()
     {
         AddGame();

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -11,8 +12,8 @@ namespace AnimusLauncher.Updater
 {
     static class Program
     {
-    [STAThread]
-    static void Main(string[] args)
+        [STAThread]
+        static void Main(string[] args)
         {
             try
             {
@@ -149,7 +150,7 @@ namespace AnimusLauncher.Updater
                 var mainExePath = Path.Combine(appDir, "AnimusLauncher.exe");
                 var exeName = Path.GetFileName(mainExePath);
 
-                var entry = System.Linq.Enumerable.FirstOrDefault(manifest.files, f => Path.GetFileName(f.path).Equals(exeName, StringComparison.OrdinalIgnoreCase));
+                var entry = manifest.files.FirstOrDefault(f => Path.GetFileName(f.path).Equals(exeName, StringComparison.OrdinalIgnoreCase));
                 if (entry == null)
                 {
                     lblStatus.Text = "No launcher update entry.";
@@ -169,7 +170,7 @@ namespace AnimusLauncher.Updater
 
                 // Prompt user to download update
                 string manifestVersion = manifest.version ?? "unknown";
-                long totalBytes = System.Linq.Enumerable.Sum(manifest.files, f => f.size);
+                long totalBytes = manifest.files.Sum(f => f.size);
                 double totalMb = totalBytes / 1024d / 1024d;
                 var res = MessageBox.Show($"An update for Animus Launcher is available.\n\nVersion: {manifestVersion}\nTotal download size: {totalMb:F2} MB\nDownload now?", "Launcher Update", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
 
@@ -183,10 +184,9 @@ namespace AnimusLauncher.Updater
 
                 // Download updated files
                 lblStatus.Text = "Downloading update files...";
-                var dir = AppDomain.CurrentDomain.BaseDirectory;
                 try
                 {
-                    var baseFull = Path.GetFullPath(dir);
+                    var baseFull = Path.GetFullPath(appDir);
                     if (!baseFull.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal))
                     {
                         baseFull += Path.DirectorySeparatorChar;
@@ -196,12 +196,12 @@ namespace AnimusLauncher.Updater
                     {
                         // f.path is relative like "AnimusLauncher.exe" or subfolders
                         var relative = f.path.Replace("/", Path.DirectorySeparatorChar.ToString()).Replace("\\", Path.DirectorySeparatorChar.ToString());
-                        var dest = Path.GetFullPath(Path.Combine(dir, relative));
+                        var dest = Path.GetFullPath(Path.Combine(appDir, relative));
                         if (Path.IsPathRooted(relative) || !dest.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase))
                         {
                             throw new Exception($"Invalid file path in update list: {f.path}");
                         }
-                        var destDir = Path.GetDirectoryName(dest) ?? dir;
+                        var destDir = Path.GetDirectoryName(dest) ?? appDir;
                         Directory.CreateDirectory(destDir);
 
                         var tmp = dest + ".download";
@@ -261,10 +261,9 @@ namespace AnimusLauncher.Updater
                 }
 
                 // Start main launcher
-                var mainExe = Path.Combine(dir, "AnimusLauncher.exe");
                 try
                 {
-                    var psi = new ProcessStartInfo(mainExe) { UseShellExecute = true, Arguments = "--launchedByUpdater" };
+                    var psi = new ProcessStartInfo(mainExePath) { UseShellExecute = true, Arguments = "--launchedByUpdater" };
                     Process.Start(psi);
                 }
                 catch (Exception ex)

@@ -77,7 +77,7 @@ public class DarkProgressBar : ProgressBar
 static class Program
 {
     // Named to be consistent with other code referencing Program.AppMutex / Program.AppOwnsMutex
-    public static System.Threading.Mutex? AppMutex;
+    public static Mutex? AppMutex;
     /// <summary>
     /// Set true only after this process created the mutex.
     /// </summary>
@@ -86,7 +86,7 @@ static class Program
     [STAThread]
     static void Main()
     {
-        // 0. Check for existing instance so we don't spawn updater for a second copy.
+        // Check for existing instance so we don't spawn updater for a second copy.
         try
         {
             var cmdArgs = Environment.GetCommandLineArgs();
@@ -104,12 +104,12 @@ static class Program
                 {
                     // The name comes from the executable file, so a copy under another file name
                     // is not counted.
-                    string currentProcName = System.IO.Path.GetFileNameWithoutExtension(System.Windows.Forms.Application.ExecutablePath);
-                    var others = System.Diagnostics.Process.GetProcessesByName(currentProcName);
+                    string currentProcName = Path.GetFileNameWithoutExtension(Application.ExecutablePath);
+                    var others = Process.GetProcessesByName(currentProcName);
                     bool isOther = false;
                     foreach (var op in others)
                     {
-                        if (op.Id != System.Diagnostics.Process.GetCurrentProcess().Id) { isOther = true; break; }
+                        if (op.Id != Process.GetCurrentProcess().Id) { isOther = true; break; }
                     }
 
                     // The updater is started only when no other process shares this executable
@@ -145,13 +145,11 @@ static class Program
             // Also support parent/child waiting behavior
             try
             {
-                var args = Environment.GetCommandLineArgs();
-                for (int _i = 0; _i < args.Length; _i++) {
-                    if (string.Equals(args[_i], "--waitFor", StringComparison.OrdinalIgnoreCase) && _i + 1 < args.Length) {
-                        var arg = args[_i+1];
-                        if (int.TryParse(arg, out int pid) && pid > 0) {
+                for (int i = 0; i < cmdArgs.Length; i++) {
+                    if (string.Equals(cmdArgs[i], "--waitFor", StringComparison.OrdinalIgnoreCase) && i + 1 < cmdArgs.Length) {
+                        if (int.TryParse(cmdArgs[i + 1], out int pid) && pid > 0) {
                             try {
-                                var parent = System.Diagnostics.Process.GetProcessById(pid);
+                                var parent = Process.GetProcessById(pid);
                                 // Waits at most 30 seconds. If the process has already exited,
                                 // GetProcessById throws and the throw is ignored.
                                 parent.WaitForExit(30000);
@@ -163,7 +161,7 @@ static class Program
         }
         catch { }
 
-        System.Threading.Mutex? mutex = null;
+        Mutex? mutex = null;
         bool ownsMutex = false;
         try
         {
@@ -176,7 +174,7 @@ static class Program
                     // initiallyOwned is true, so createdNew also means this thread holds the
                     // mutex. Any exception is treated as "another instance exists" and leads to
                     // the prompt.
-                    mutex = new System.Threading.Mutex(true, "AnimusLauncher_Singleton_Mutex_v1", out createdNew);
+                    mutex = new Mutex(true, "AnimusLauncher_Singleton_Mutex_v1", out createdNew);
                 }
                 catch
                 {
@@ -201,16 +199,16 @@ static class Program
                         // Force Quit Logic
                         try
                         {
-                            var currentProcName = System.IO.Path.GetFileNameWithoutExtension(System.Windows.Forms.Application.ExecutablePath);
-                            var others = System.Diagnostics.Process.GetProcessesByName(currentProcName);
+                            var currentProcName = Path.GetFileNameWithoutExtension(Application.ExecutablePath);
+                            var others = Process.GetProcessesByName(currentProcName);
                             foreach (var op in others) {
                                 // Skips our own id so the force quit never kills this process.
-                                try { if (op.Id != System.Diagnostics.Process.GetCurrentProcess().Id) op.Kill(); } catch { }
+                                try { if (op.Id != Process.GetCurrentProcess().Id) op.Kill(); } catch { }
                             }
                             // Also kill known game processes if any
                             var gameProcs = new[] { "ACRMP", "ACBMP", "ACRSP", "ACBSP" };
                             foreach (var gp in gameProcs) {
-                                var procs = System.Diagnostics.Process.GetProcessesByName(gp);
+                                var procs = Process.GetProcessesByName(gp);
                                 foreach (var p in procs) {
                                     try { p.Kill(); } catch { }
                                 }
@@ -222,7 +220,7 @@ static class Program
                         try { mutex?.Dispose(); } catch { }
                         
                         // Small wait to allow termination
-                        System.Threading.Thread.Sleep(1000); 
+                        Thread.Sleep(1000); 
                         // Loop back to retry creation
                         continue; 
                     }
